@@ -16,7 +16,11 @@ internal static class Program
     internal const string RegPath = @"Software\renretix\DrMarioHD";
     internal const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\DrMarioHD";
     internal const bool Bundled = false;
+#if UNINSTALLER
     internal const bool IsUninstaller = true;
+#else
+    internal const bool IsUninstaller = false;
+#endif
 
     [DllImport("kernel32.dll", CharSet=CharSet.Unicode, SetLastError=true)]
     private static extern bool WritePrivateProfileString(string section, string key, string value, string path);
@@ -41,7 +45,7 @@ internal static class Program
         {
             // Only a 64-bit process may run. Anything else fails through the normal error path.
             if (!Environment.Is64BitProcess) throw new Exception("This release requires 64-bit Windows.");
-            return RunUninstaller(args, silent);
+            return IsUninstaller ? RunUninstaller(args, silent) : RunInstaller(args, silent);
         }
         catch (Exception e)
         {
@@ -293,6 +297,21 @@ internal static class Program
             k.SetValue("NoModify", 1, RegistryValueKind.DWord);
             k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
         }
+    }
+
+    private static int RunInstaller(string[] args, bool silent)
+    {
+        string folder = Option(args, "D");
+        if (folder.Length == 0) folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "DrMarioHD");
+        string rom = Option(args, "ROM");
+        if (silent)
+        {
+            Install(folder, rom, Flag(args, "TEST"), null);
+            return 0;
+        }
+        Application.EnableVisualStyles();
+        Application.Run(new SetupForm(folder, rom));
+        return 0;
     }
 
     private static int RunUninstaller(string[] args, bool silent)
