@@ -59,8 +59,8 @@ internal static class Program
 
     internal static string CanonicalRoot(string root)
     {
-        // Trailing separators are trimmed so later root + "\\" prefix checks work the same way for
-        // "X\" and "X".
+        // Trailing separators are trimmed so later root + separator prefix checks work the same way
+        // for "X\" and "X".
         root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
         // Rejects drive roots such as "C:" and any path shorter than 5 characters, so uninstall
         // can never sweep a whole drive.
@@ -76,9 +76,9 @@ internal static class Program
         if (string.IsNullOrEmpty(relative) || Path.IsPathRooted(relative) || relative.IndexOf(':') >= 0)
             throw new InvalidDataException("Invalid package path.");
         string full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
-        // A trailing backslash is added before the comparison, so a sibling such as "root2" never
+        // A trailing separator is added before the comparison, so a sibling such as "root2" never
         // passes as lying inside "root".
-        if (!full.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!full.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("A package path is outside the installation folder.");
         return full;
     }
@@ -126,7 +126,7 @@ internal static class Program
             try { source = p.MainModule.FileName; } catch {}
             using (p)
             {
-                if (source != null && source.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+                if (source != null && source.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     throw new Exception("Close the game and its Citra window before continuing.");
             }
         }
@@ -199,7 +199,7 @@ internal static class Program
 
     private static bool Config(string relative)
     {
-        return relative.StartsWith("Emu\\user\\config\\", StringComparison.OrdinalIgnoreCase);
+        return relative.StartsWith(Path.Combine("Emu", "user", "config") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
     internal static void Install(string destination, string rom, bool test, Action<int,string> progress)
@@ -381,9 +381,9 @@ internal static class Program
         foreach (string d in dirs)
         {
             // Walks up from each emptied folder, removing every empty ancestor, and stops at root
-            // because root itself fails the root + "\\" prefix test. Folders that still hold user
+            // because root itself fails the root + separator prefix test. Folders that still hold user
             // files, such as saves or config, stay.
-            for (string cur = d; cur.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase); cur = Path.GetDirectoryName(cur))
+            for (string cur = d; cur.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); cur = Path.GetDirectoryName(cur))
             {
                 if (Directory.Exists(cur) && !Directory.EnumerateFileSystemEntries(cur).Any()) Directory.Delete(cur);
             }
