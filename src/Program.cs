@@ -251,8 +251,10 @@ internal static class Program
             // so the first path does not begin with a BOM character.
             File.WriteAllLines(Path.Combine(destination, "install-manifest.txt"), installed.Distinct().OrderBy(s=>s).ToArray(), new UTF8Encoding(false));
             File.WriteAllText(Path.Combine(destination, "product-id.txt"), ProductId);
+            // A real install over a test install removes its marker, so the uninstaller also
+            // removes the shortcuts and registry entries that Register makes.
             if (test) File.WriteAllText(Path.Combine(destination, "test-install.marker"), "Workspace verification only");
-            else Register(destination);
+            else { File.Delete(Path.Combine(destination, "test-install.marker")); Register(destination); }
             if (progress != null) progress(100, "Installation complete.");
         }
         finally { try { Directory.Delete(payload, true); } catch {} }

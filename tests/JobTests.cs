@@ -29,6 +29,10 @@ public class JobTests
         File.AppendAllText(ini, "Mine=1\n");
         Install(Path.GetDirectoryName(root));
         Assert.Contains("Mine=1", File.ReadAllLines(ini));
+
+        // A real install over it drops the marker; under Mono it then stops at Register's COM.
+        Build.Run(Setup, "/S", "/D=" + root, "/ROM=" + Build.Rom(Path.GetDirectoryName(root)));
+        Assert.False(File.Exists(Path.Combine(root, "test-install.marker")));
     }
 
     [Fact]
