@@ -276,8 +276,7 @@ internal static class Program
     {
         string programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Dr. Mario HD PC-Port");
         Directory.CreateDirectory(programs);
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic shell = Activator.CreateInstance(t);
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
         try
         {
             Shortcut(shell, Path.Combine(programs, "Dr. Mario Miracle Cure 3DS HD PC-Port by renretix.lnk"), Path.Combine(root, "DrMario.exe"), "", root);
@@ -331,8 +330,8 @@ internal static class Program
             File.Copy(Application.ExecutablePath, copyPath);
             // The root is quoted because it may contain spaces. /WAITPID lets the copy wait until
             // this process has exited and released Uninstall.exe.
-            string args2 = "/UNINSTALLFROM=\"" + installedRoot + "\" /WAITPID=" + Process.GetCurrentProcess().Id + (silent ? " /S" : "");
-            Process.Start(new ProcessStartInfo(copyPath, args2) { UseShellExecute = false, CreateNoWindow = silent });
+            string copyArgs = "/UNINSTALLFROM=\"" + installedRoot + "\" /WAITPID=" + Process.GetCurrentProcess().Id + (silent ? " /S" : "");
+            Process.Start(new ProcessStartInfo(copyPath, copyArgs) { UseShellExecute = false, CreateNoWindow = silent });
             return 0;
         }
         int pid;
